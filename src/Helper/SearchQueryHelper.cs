@@ -46,21 +46,19 @@ namespace SERP.SearchService.Common.Helper
                 // With BoolPrefix the last term of the label is matched as a prefix. The
                 // percentage is of the label's terms: with 50 and a four-term label, two terms
                 // must match.
-                var shouldItem = new MultiMatchQuery
+                shouldList.Add(new MultiMatchQuery
                 {
                     Type = TextQueryType.BoolPrefix,
                     Fields = fields,
                     Query = label,
                     MinimumShouldMatch = MinimumShouldMatch.Percentage(minimumShouldMatch)
-                };
-
-                shouldList.Add(shouldItem);
+                });
             }
 
             // The nested path must be LabelsObjs so that the inner fields resolve against each
             // label object. The query name lets a hit report that it matched through labels_query.
             // With only should clauses, at least one label must match.
-            var query = new NestedQuery
+            return new NestedQuery
             {
                 Name = @"labels_query",
                 Path = Infer.Field<SearchDocument>(x => x.LabelsObjs),
@@ -69,8 +67,6 @@ namespace SERP.SearchService.Common.Helper
                     Should = shouldList
                 }
             };
-
-            return query;
         }
 
         public static QueryContainer BuildListTextSearchQuery(IEnumerable<string> keywords, double minimumShouldMatch)
@@ -115,15 +111,13 @@ namespace SERP.SearchService.Common.Helper
 
         public static QueryContainer BuildFullTextSearchQuery(string keyword, Fields fields, double minimumShouldMatch)
         {
-            var query = new MultiMatchQuery
+            return new MultiMatchQuery
             {
                 Type = TextQueryType.BoolPrefix,
                 Fields = fields,
                 Query = keyword,
                 MinimumShouldMatch = MinimumShouldMatch.Percentage(minimumShouldMatch)
             };
-
-            return query;
         }
 
         /// <summary>
@@ -151,12 +145,7 @@ namespace SERP.SearchService.Common.Helper
 
         public static List<ISort> BuildSimpleBaseSorts(string sortExpression)
         {
-            return BuildSimpleBaseSorts(sortExpression, sortFieldName =>
-            {
-                var sortField = BuildFieldBySortFieldName(sortFieldName);
-
-                return sortField;
-            });
+            return BuildSimpleBaseSorts(sortExpression, sortFieldName => BuildFieldBySortFieldName(sortFieldName));
         }
         
         public static List<ISort> BuildSimpleBaseSorts(string sortExpression, Func<string, Field> fieldFunc)
