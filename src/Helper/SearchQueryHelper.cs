@@ -149,7 +149,7 @@ namespace SERP.SearchService.Common.Helper
         }
         
         public static List<ISort> BuildSimpleBaseSorts(string sortExpression, Func<string, Field> fieldFunc)
-         {
+        {
             var sorts = new List<ISort>();
             // A null or empty expression gives an empty list, so no sort is applied.
             if (string.IsNullOrEmpty(sortExpression))
@@ -159,9 +159,9 @@ namespace SERP.SearchService.Common.Helper
 
             sortExpression = QueryUtils.FormatSortInput(sortExpression);
 
-            var temp = sortExpression.Split(",");
+            var sortItems = sortExpression.Split(",");
 
-            foreach (var item in temp)
+            foreach (var item in sortItems)
             {
                 // For "-Code,+Id", "-Code" gives Descending and "+Id" gives Ascending. An item
                 // with no sign is also Ascending.
